@@ -213,13 +213,13 @@ namespace HotBinServiceObj
                 }
                 // Folders are created in this order under the source bin;
                 // Directory.CreateDirectory does nothing when a folder already exists.
-                m_archDir    = string.Format("{0}\\ArchivedFiles", m_sourceBin);
+                m_archDir    = Path.Combine(m_sourceBin, "ArchivedFiles");
                 Directory.CreateDirectory(m_archDir);
 
-                m_failedDir  = string.Format("{0}\\FailFiles", m_sourceBin);
+                m_failedDir  = Path.Combine(m_sourceBin, "FailFiles");
                 Directory.CreateDirectory(m_failedDir);
 
-                m_SuccessDir = string.Format("{0}\\SuccessFiles", m_sourceBin);
+                m_SuccessDir = Path.Combine(m_sourceBin, "SuccessFiles");
                 Directory.CreateDirectory(m_SuccessDir);
             }
             catch (Exception ex)
@@ -385,8 +385,7 @@ namespace HotBinServiceObj
             {
                 try
                 {
-                    string failedPath = string.Format("{0}\\{1}", 
-                                                  m_archDir, filePath.Substring(filePath.LastIndexOf('\\') + 1));
+                    string failedPath = Path.Combine(m_archDir, Path.GetFileName(filePath));
                     FileInfo fInfo = new FileInfo(filePath);
                     fInfo.MoveTo(failedPath);
                 }
@@ -477,7 +476,7 @@ namespace HotBinServiceObj
 
                 // Names starting with "." are skipped; this covers the "._" side files that
                 // RemoveJunkFiles deletes after the main file is handled.
-                if (filePath.Substring(filePath.LastIndexOf('\\') + 1).StartsWith("."))
+                if (Path.GetFileName(filePath).StartsWith("."))
                     continue;
 
                 if (IsFailedFile(filePath, fInfo))
@@ -522,8 +521,7 @@ namespace HotBinServiceObj
                 {
                     try
                     {
-                        string failedPath = string.Format("{0}\\{1}", 
-                                                          m_failedDir, filePath.Substring(filePath.LastIndexOf('\\') + 1));
+                        string failedPath = Path.Combine(m_failedDir, Path.GetFileName(filePath));
 
                         // The timestamps are reset to now so PurgeFiles counts DelInterval from
                         // when the file was filed, not from when it was created.
@@ -541,8 +539,7 @@ namespace HotBinServiceObj
                         {
                             // A file of the same name left in FailFiles makes MoveTo throw, so it
                             // is deleted and the move retried once.
-                            string failedPath = string.Format("{0}\\{1}", 
-                                                          m_failedDir, filePath.Substring(filePath.LastIndexOf('\\') + 1));
+                            string failedPath = Path.Combine(m_failedDir, Path.GetFileName(filePath));
                             FileInfo fInfoFailedFile = new FileInfo(failedPath);
                             fInfoFailedFile.Delete();
 
@@ -568,8 +565,7 @@ namespace HotBinServiceObj
                 {
                     try
                     {
-                        string successPath = string.Format("{0}\\{1}", m_SuccessDir,
-                                                           filePath.Substring(filePath.LastIndexOf('\\') + 1));
+                        string successPath = Path.Combine(m_SuccessDir, Path.GetFileName(filePath));
 
                         // As on the failure path, the purge age restarts at the moment of filing.
                         fInfo.CreationTime   = DateTime.Now;
@@ -583,8 +579,7 @@ namespace HotBinServiceObj
                         {
                             // Replaces an older file of the same name in SuccessFiles, then
                             // retries the move once.
-                            string successPath = string.Format("{0}\\{1}", m_SuccessDir,
-                                                          filePath.Substring(filePath.LastIndexOf('\\') + 1));
+                            string successPath = Path.Combine(m_SuccessDir, Path.GetFileName(filePath));
                             FileInfo fInfoFailedFile = new FileInfo(successPath);
                             fInfoFailedFile.Delete();
 
@@ -606,13 +601,13 @@ namespace HotBinServiceObj
         }
 
          /// <summary>
-         /// Only the file name after the last backslash is checked, not the folder part. The first
+         /// Only the file name is checked, not the folder part. The first
          /// forbidden character found is logged and ends the search.
          /// </summary>
          private Boolean ContainsIllegalCharcters ( ArrayList badChar, string fileNamePath)
         {
             Boolean containsIllegalCharacter = false;
-            string name = fileNamePath.Substring(fileNamePath.LastIndexOf('\\') + 1);
+            string name = Path.GetFileName(fileNamePath);
             foreach ( string str in badChar )
             {
                 if (name.Contains(str))
@@ -638,7 +633,7 @@ namespace HotBinServiceObj
             FileStream fs = null;
             string tempFilename = String.Copy(fileName);
 
-            int index = tempFilename.LastIndexOf('\\') + 1;
+            int index = tempFilename.Length - Path.GetFileName(tempFilename).Length;
             tempFilename = tempFilename.Insert(index, "._");
             fInfo = new FileInfo(tempFilename);
 
@@ -695,8 +690,7 @@ namespace HotBinServiceObj
                     {
                         try
                         {
-                            string archivePath = string.Format("{0}\\{1}", m_archDir,
-                                                               ((string)iter.Key).Substring(((string)iter.Key).LastIndexOf('\\') + 1));
+                            string archivePath = Path.Combine(m_archDir, Path.GetFileName((string)iter.Key));
                             FileInfo fInfo = new FileInfo((string)iter.Key);
                             fInfo.MoveTo(archivePath);
                         }
@@ -998,7 +992,7 @@ namespace HotBinServiceObj
                     fileSource += m_strVideoStd;
                 }
 
-                string sExplodedFile = fileName.Substring(fileName.LastIndexOf('\\') + 1);
+                string sExplodedFile = Path.GetFileName(fileName);
                 // The asset name is the file name without its extension, so "clip.mov" becomes
                 // asset "clip" in the destination bin.
                 sExplodedFile = sExplodedFile.Substring(0, sExplodedFile.LastIndexOf('.'));                

@@ -3,14 +3,9 @@ using System.Security.Principal;
 using GrassValley.Mseries.ConfigMgr;
 using GrassValley.Mseries.MediaMgr;
 using GrassValley.Mseries.TransferQueue;
-using AppServerLog;
-using UserCred2;
 
 
-using ErrorMessage     = GrassValley.Mseries.MediaMgr.ErrorMessage;
-using FileSystemTarget = GrassValley.Mseries.MediaMgr.FileSystemTarget;
 
-using GVAppLog         = GrassValley.Mseries.ConfigMgr.ApplicationLog;
 #endregion
 
 namespace HotBinServiceObj
