@@ -85,11 +85,9 @@ namespace HotBinServiceObj.Tests
                               string.Format("<config referenceStandard=\"{0}\" />", standard));
         }
 
-        protected string DropFile(string name, string content)
+        protected void DropFile(string name, string content)
         {
-            string path = Path.Combine(m_dropDir, name);
-            File.WriteAllText(path, content);
-            return path;
+            File.WriteAllText(Path.Combine(m_dropDir, name), content);
         }
 
         protected string InDrop(string folder, string name)
