@@ -172,6 +172,7 @@ namespace HotBinServiceObj
                     o = key.GetValue(@"Domain");
                     if (o != null)
                         sDomain = o.ToString();
+                    key.Close();
                 }
                 // Registry credentials are used only when user name, password and domain are all
                 // non-empty; otherwise CIFS storage requires the delegate user, and local storage
@@ -418,6 +419,7 @@ namespace HotBinServiceObj
                             StopImportMonitor();
                         }
 
+                        nIterationCount++;
                         continue;
                     }
 
