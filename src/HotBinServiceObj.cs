@@ -386,9 +386,9 @@ namespace HotBinServiceObj
             {
                 try
                 {
-                    string failedPath = Path.Combine(m_archDir, Path.GetFileName(filePath));
+                    string archivePath = Path.Combine(m_archDir, Path.GetFileName(filePath));
                     FileInfo fInfo = new FileInfo(filePath);
-                    fInfo.MoveTo(failedPath);
+                    fInfo.MoveTo(archivePath);
                 }
                 catch (Exception ex)
                 {
@@ -582,8 +582,8 @@ namespace HotBinServiceObj
                             // Replaces an older file of the same name in SuccessFiles, then
                             // retries the move once.
                             string successPath = Path.Combine(m_SuccessDir, Path.GetFileName(filePath));
-                            FileInfo fInfoFailedFile = new FileInfo(successPath);
-                            fInfoFailedFile.Delete();
+                            FileInfo fInfoSuccessFile = new FileInfo(successPath);
+                            fInfoSuccessFile.Delete();
 
                             fInfo.MoveTo(successPath);
                         }
