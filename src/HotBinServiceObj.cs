@@ -633,7 +633,7 @@ namespace HotBinServiceObj
 
             FileInfo fInfo;
             FileStream fs = null;
-            string tempFilename = String.Copy(fileName);
+            string tempFilename = fileName;
 
             int index = tempFilename.Length - Path.GetFileName(tempFilename).Length;
             tempFilename = tempFilename.Insert(index, "._");
@@ -781,7 +781,7 @@ namespace HotBinServiceObj
                 DateTime dtSaved = ((DateTime)m_failedFileMap[fileName]);
 
                 if ((fInfo.CreationTime == DateTime.MinValue) ||
-                    dtSaved == (DateTime.MinValue) ||
+                    dtSaved == DateTime.MinValue ||
                      dtSaved == fInfo.CreationTime)
                 {
                     return true;
@@ -807,7 +807,7 @@ namespace HotBinServiceObj
                         // Any size change or a zero size restarts the clock, so a file that is
                         // still growing is never reported ready.
                         if ((fInfo.Length != (long)m_fileSizeMap[fileName]) ||
-                             (fInfo.Length == (0)))
+                             (fInfo.Length == 0))
                         {
                             m_fileSizeMap[fileName] = fInfo.Length;
                             m_fileAgeMap[fileName] = DateTime.Now;
